@@ -209,6 +209,7 @@ namespace DataSource
                         System.Threading.Thread.Sleep(1000);
                     }
                 } while (count > 0 && m_state != DSC_State.Stopped); // any more data to read?  
+                response.Close();
                 Console.WriteLine("Connection to datasource closed");
             }
         }
@@ -250,6 +251,7 @@ namespace DataSource
                     strReceived += System.Text.Encoding.ASCII.GetString(buf1, 0, count);
                 }
             } while (count > 0); // any more data to read?  
+            response.Close();
 
             dsStructure = GetStructureFromString(strReceived);
 
@@ -1007,8 +1009,8 @@ namespace DataSource
         }
 
         /// <summary>
-        /// The values list is indexed in structure order. Filtered-out attributes skip output and
-        /// also skip the increment below, so later values are read from shifted positions.
+        /// The values list is indexed in structure order. Filtered-out attributes skip output, and
+        /// every value is read at its own attribute's position.
         /// </summary>
         public virtual string GetValueAsString(DSFilter dsFilter, ArrayList arrValues, bool bEncoded)
         {
@@ -1020,7 +1022,10 @@ namespace DataSource
                 if (dsFilter != null)
                 {
                     if (dsFilter.AttributeSelected(att.m_strName) == false)
+                    {
+                        nAttributePos++;
                         continue;
+                    }
                 }
                 strValue += att.m_strName + ":";
 

@@ -173,7 +173,14 @@ namespace DataSource
 
 		public virtual string GetCommandDescription(string strCommand)
 		{
-            string strDescription = "TBD";
+            string strDescription = "";
+            foreach (DSCommand cmd in GetCommands())
+            {
+                if (cmd.m_strName == strCommand)
+                {
+                    strDescription = cmd.m_strDescription;
+                }
+            }
 			return strDescription;
 		}
 

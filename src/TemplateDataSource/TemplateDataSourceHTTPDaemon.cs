@@ -602,9 +602,12 @@ namespace TemplateDataSource
 							// items
 							if( strC4 == "items" )
 							{
+								int		nItems = 1;
+								int.TryParse( strC5, out nItems );
+
                                 // encode the return value (the strings resulted by removing <,>,&)        
                                 bool	encodeReturn	= true;
-								strResponse	+=	ds.GetValueAsString( dsOut, (DSFilter)null, ds.GetCount( dsOut ), encodeReturn );
+								strResponse	+=	ds.GetValuesAsString( dsOut, null, nItems, encodeReturn );
 							}
 						}
 

@@ -1,0 +1,143 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TemplateDataSource.Tests
+{
+    public class ProgramTests
+    {
+        private static readonly string Time = Http.Base + "/Time";
+        private const string Record = @"ID:\d+\r\nHour:\d+\r\nMinutes:\d+\r\nSeconds:\d+\r\n\r\n";
+
+        [Fact]
+        public void ConsoleAnswersUnknownCommandsAndEndsOnExit()
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + typeof(DataSource_Time).Assembly.Location + "\"");
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            using (Process process = Process.Start(info))
+            {
+                process.StandardInput.Write("hello\n\nexit\n");
+                string strOutput = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(10000));
+                Assert.Equal(">Unknown command.\n>>datasource stopped.\n", strOutput.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
+        public void HelpListsTheCommands()
+        {
+            Assert.Contains("<H1>Index of commands</H1>", Http.Get(Http.Base + "/"));
+        }
+
+        [Fact]
+        public void DataSourcesAreListed()
+        {
+            Assert.StartsWith("datasources\r\n\tTime\r\n", Http.Get(Http.Base + "/datasource"));
+        }
+
+        [Fact]
+        public void DataSourceIsDescribed()
+        {
+            string strLayout = "Time\r\n\tinputs\r\n\toutputs\r\n\t\tTime\r\n";
+            Assert.Equal(strLayout, Http.Get(Time));
+            Assert.Equal(strLayout, Http.Get(Time + "/struct"));
+            Assert.Equal("This datasource provides the time.", Http.Get(Time + "/desc"));
+            Assert.Equal("input\r\n", Http.Get(Time + "/input"));
+            Assert.Equal("output\r\n\tTime\r\n", Http.Get(Time + "/output"));
+            Assert.StartsWith("Start/display:withoutDisplay/call:sync/Start the activity in this datasource\r\n"
+                + "Stop/display:withoutDisplay/call:sync/Stop the activity in this datasource\r\n", Http.Get(Time + "/command"));
+        }
+
+        [Fact]
+        public void PropertiesPageAndSetProperties()
+        {
+            ProbeDataSource probe = Http.Probe;
+            Assert.Equal("<html><body>This datasource provides the time.</body></html>", Http.Get(Http.Base + "/Probe/properties"));
+            // The body is unescaped, split at '&', and each pair at its first '='; pairs with no name are left out.
+            Assert.Equal("OK", Http.Post(Http.Base + "/Probe/setProperties", "a=1&b=x%3Dy&=z&c"));
+            Assert.Equal(2, probe.m_htProperties.Count);
+            Assert.Equal("1", probe.m_htProperties["a"]);
+            Assert.Equal("x=y", probe.m_htProperties["b"]);
+        }
+
+        [Fact]
+        public void CommandsRunAndDescribeThemselves()
+        {
+            foreach (string strCommand in new string[] { "Start", "Stop", "Pause", "Delete" })
+            {
+                Assert.Equal("OK", Http.Get(Http.Base + "/Probe/command/" + strCommand));
+            }
+            Assert.Equal(new object[] { "Start", "Stop", "Pause", "Delete" }, Http.Probe.m_arrCalls.ToArray());
+            Assert.Equal("Start the activity in this datasource", Http.Get(Time + "/command/Start/desc"));
+            Assert.Equal("Pause the activity in this datasource", Http.Get(Time + "/command/Pause/desc"));
+            Assert.Equal("Unknown request!", Http.Get(Time + "/command/Jump/desc"));
+        }
+
+        [Fact]
+        public void OutputStreamMetadata()
+        {
+            Assert.Equal("Time\r\n\tID:int\r\n\tHour:int\r\n\tMinutes:int\r\n\tSeconds:int\r\n", Http.Get(Time + "/output/Time/struct"));
+            Assert.Equal("1", Http.Get(Time + "/output/Time/count"));
+            Assert.Equal("\r\n", Http.Get(Time + "/output/Time/connection"));
+            Http.Probe.GetOutputStream("Time").SetDescription("The clock");
+            Assert.Equal("The clock", Http.Get(Http.Base + "/Probe/output/Time/desc"));
+        }
+
+        [Fact]
+        public void ValuesArePulled()
+        {
+            foreach (string strPath in new string[] { "/item", "/items", "/items?encode=false", "/item/0", "/items/3" })
+            {
+                Match match = Regex.Match(Http.Get(Time + "/output/Time" + strPath), "^ID:\\d+\r\nHour:(\\d+)\r\nMinutes:(\\d+)\r\nSeconds:(\\d+)\r\n\r\n$");
+                Assert.True(match.Success, strPath);
+                DateTime now = DateTime.Now;
+                TimeSpan received = new TimeSpan(int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value), int.Parse(match.Groups[3].Value));
+                Assert.True(Math.Abs((now.TimeOfDay - received).TotalSeconds) < 5 || now.TimeOfDay.TotalSeconds < 5, strPath);
+            }
+        }
+
+        [Fact]
+        public void ValuesArePushedWhileTheServerGoesOn()
+        {
+            using (TcpClient client = Http.Connect(Time, "GET /Time/output/Time/stream HTTP/1.1\r\nHost: x\r\n\r\n"))
+            {
+                string strReceived = Http.ReadRecords(client, 2);
+                // The header carries no length and no body comes before the records.
+                Assert.Matches("^HTTP/1.1 200 OK\r\n(?:(?!Content-Length)[^\r\n]*\r\n)*\r\n" + Record + Record + "$", strReceived);
+                Assert.Equal("1", Http.Get(Time + "/output/Time/count"));
+            }
+            Assert.Equal("1", Http.Get(Time + "/output/Time/count"));
+        }
+
+        [Fact]
+        public void FilesAreSentWholeFromTheirFolderOnly()
+        {
+            Directory.CreateDirectory("files");
+            byte[] bData = new byte[300000];
+            new Random(1).NextBytes(bData);
+            File.WriteAllBytes(Path.Combine("files", "p10.bin"), bData);
+            File.WriteAllText("p10root.txt", "stored");
+            using (System.Net.WebClient client = new System.Net.WebClient())
+            {
+                Assert.Equal(bData, client.DownloadData(Http.Base + "/file/p10.bin"));
+            }
+            Assert.Equal("stored", Http.Get(Time + "/files/p10root.txt"));
+            Assert.Equal("Unknown request!", Http.Get(Http.Base + "/file/missing.txt"));
+            Assert.EndsWith("\r\n\r\nUnknown request!", Http.Raw(Http.Base, "GET /file/..\\p10root.txt HTTP/1.0\r\n\r\n"));
+        }
+
+        [Fact]
+        public void BadRequestsAreRefusedAndTheServerGoesOn()
+        {
+            Assert.Equal("Unknown request!", Http.Get(Http.Base + "/Time/nothing/here"));
+            Assert.StartsWith("HTTP/1.1 400 ", Http.Raw(Http.Base, "hello there\r\n\r\n"));
+            Assert.StartsWith("HTTP/1.1 400 ", Http.Raw(Http.Base, "GET / FTP/1.0\r\n\r\n"));
+            Assert.StartsWith("datasources", Http.Get(Http.Base + "/datasource"));
+        }
+    }
+}
