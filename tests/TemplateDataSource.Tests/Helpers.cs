@@ -45,6 +45,8 @@ namespace TemplateDataSource.Tests
         public static readonly ProbeDataSource Probe = new ProbeDataSource("Probe");
         public static readonly DataSourceHTTPDaemon Daemon = StartDaemon(new DataSource_Time("Time"), Probe);
         public static readonly string Base = "http://127.0.0.1:" + Daemon.GetListeningPort();
+        // One record of the Time stream; the groups are the hour, minutes and seconds.
+        public const string TimeRecord = @"ID:\d+\r\nHour:(\d+)\r\nMinutes:(\d+)\r\nSeconds:(\d+)\r\n\r\n";
 
         public static DataSourceHTTPDaemon StartDaemon(params DataSource.DataSource[] arrDataSources)
         {

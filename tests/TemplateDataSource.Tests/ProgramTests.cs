@@ -10,7 +10,6 @@ namespace TemplateDataSource.Tests
     public class ProgramTests
     {
         private static readonly string Time = Http.Base + "/Time";
-        private const string Record = @"ID:\d+\r\nHour:\d+\r\nMinutes:\d+\r\nSeconds:\d+\r\n\r\n";
 
         [Fact]
         public void ConsoleAnswersUnknownCommandsAndEndsOnExit()
@@ -93,7 +92,7 @@ namespace TemplateDataSource.Tests
         {
             foreach (string strPath in new string[] { "/item", "/items", "/items?encode=false", "/item/0", "/items/3" })
             {
-                Match match = Regex.Match(Http.Get(Time + "/output/Time" + strPath), "^ID:\\d+\r\nHour:(\\d+)\r\nMinutes:(\\d+)\r\nSeconds:(\\d+)\r\n\r\n$");
+                Match match = Regex.Match(Http.Get(Time + "/output/Time" + strPath), "^" + Http.TimeRecord + "$");
                 Assert.True(match.Success, strPath);
                 DateTime now = DateTime.Now;
                 TimeSpan received = new TimeSpan(int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value), int.Parse(match.Groups[3].Value));
@@ -108,7 +107,7 @@ namespace TemplateDataSource.Tests
             {
                 string strReceived = Http.ReadRecords(client, 2);
                 // The header carries no length and no body comes before the records.
-                Assert.Matches("^HTTP/1.1 200 OK\r\n(?:(?!Content-Length)[^\r\n]*\r\n)*\r\n" + Record + Record + "$", strReceived);
+                Assert.Matches("^HTTP/1.1 200 OK\r\n(?:(?!Content-Length)[^\r\n]*\r\n)*\r\n" + Http.TimeRecord + Http.TimeRecord + "$", strReceived);
                 Assert.Equal("1", Http.Get(Time + "/output/Time/count"));
             }
             Assert.Equal("1", Http.Get(Time + "/output/Time/count"));

@@ -86,7 +86,7 @@ namespace TemplateDataSource.Tests
             Http.WaitFor(() => Http.Get(strURL + "/output/Out/count") == "2");
             Assert.Equal("In\r\n\tID:int\r\n\tHour:int\r\n\tMinutes:int\r\n\tSeconds:int\r\n", Http.Get(strURL + "/input/In/struct"));
             Assert.Equal(strSource + "\r\n\r\n", Http.Get(strURL + "/input/In/connection"));
-            Assert.Matches(@"^ID:\d+\r\nHour:\d+\r\nMinutes:\d+\r\nSeconds:\d+\r\n\r\n$", Http.Get(strURL + "/output/Out/item"));
+            Assert.Matches("^" + Http.TimeRecord + "$", Http.Get(strURL + "/output/Out/item"));
             Assert.Equal("OK", Http.Get(strURL + "/input/In/connection/check"));
             Assert.Equal("OK", Http.Get(strURL + "/command/Pause"));
             Assert.Equal("OK", Http.Get(strURL + "/command/Stop"));
