@@ -56,12 +56,11 @@ namespace DataSource
                 // WaitOne with no timeout blocks until PushDataToConsumers sets the event.
                 if (m_WaitPushData.WaitOne())
                 {
+                    // Reset comes before the send, so a value pushed during the write sets the
+                    // event again and is sent next. Only the latest m_strPushValue is ever sent.
+                    m_WaitPushData.Reset();
                     // push a data item to the consumer
                     bPushData = SendValueToConsumer(this.m_strPushValue + DataSource.m_strEndLine);
-                    // Reset comes after the send. A value pushed during the write sets the event
-                    // and is then cleared here, so it can be skipped. Only the latest
-                    // m_strPushValue is ever sent.
-                    m_WaitPushData.Reset();
                 }
             }
         }

@@ -134,10 +134,13 @@ namespace DataSource
 
         protected DSC_State m_state = DSC_State.Unknown;
 
+        // Counts the runs of Start; a reader whose run is no longer the last one ends.
+        protected int m_nRun = 0;
+
         /// <summary>
-        /// Runs on the caller's thread until the stream ends, Stop is called, or an exception
-        /// escapes. Fetches the structure first so the consumer knows the layout before any data
-        /// arrives.
+        /// Runs on the caller's thread until the stream ends, Stop is called, a later Start
+        /// begins another run, or an exception escapes. Fetches the structure first so the
+        /// consumer knows the layout before any data arrives.
         /// </summary>
         public void Start()
         {
@@ -150,66 +153,78 @@ namespace DataSource
                 this.m_DSCollector.SetInputStructure(dsStructure);
 
                 m_state = DSC_State.Started;
+                int nRun = ++m_nRun;
                 // Create the web request  
                 HttpWebRequest request = WebRequest.Create(m_strURL + "/stream/") as HttpWebRequest;
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                Stream s = response.GetResponseStream();
-
-                string strReceived = "";
-
-                int count = 0;
-                do
+                try
                 {
-                    byte[] buf1 = new byte[8192];
-                    count = s.Read(buf1, 0, buf1.Length);
+                    Stream s = response.GetResponseStream();
 
-                    if (count > 0)
+                    string strReceived = "";
+
+                    int count = 0;
+                    do
                     {
-                        // Bytes are decoded as ASCII and added to a buffer that can hold a partial
-                        // record until its separator arrives.
-                        strReceived += System.Text.Encoding.ASCII.GetString(buf1, 0, count);
+                        byte[] buf1 = new byte[8192];
+                        count = s.Read(buf1, 0, buf1.Length);
 
-                        // Records are separated by a blank line. The "\n\n" form is tried only
-                        // when "\r\n\r\n" is found at position 0.
-                        int pos = strReceived.IndexOf("\r\n\r\n");
-                        if (pos == 0)
-                            pos = strReceived.IndexOf("\n\n");
-
-                        string strDataItem = "";
-
-                        // A separator at position 0, or no separator, leaves the rest in the
-                        // buffer. The cut always skips 4 characters, which matches only the
-                        // "\r\n\r\n" form.
-                        while (pos > 0)
+                        if (count > 0)
                         {
-                            strDataItem = strReceived.Substring(0, pos);
-                            strReceived = strReceived.Substring(pos + 4);
+                            // Bytes are decoded as ASCII and added to a buffer that can hold a partial
+                            // record until its separator arrives.
+                            strReceived += System.Text.Encoding.ASCII.GetString(buf1, 0, count);
 
-                            pos = strReceived.IndexOf("\r\n\r\n");
-                            if (pos == 0)
+                            // Records are separated by a blank line. The "\n\n" form is tried only
+                            // when no "\r\n\r\n" is found.
+                            int pos = strReceived.IndexOf("\r\n\r\n");
+                            if (pos < 0)
                                 pos = strReceived.IndexOf("\n\n");
 
-                            // An empty layout at start is fetched again before each record until
-                            // it has attributes. Without this, no values would map to any slot.
-                            if (dsStructure.m_arrAttributes.Count == 0)
-                            {
-                                GetStructure(ref dsStructure);
-                                this.m_DSCollector.SetInputStructure(dsStructure);
-                            }
+                            string strDataItem = "";
 
-                            StreamValue dsValue = GetItemValueFromString(dsStructure, strDataItem);
-                            dsValue.m_strURL = m_strURL;
-                            m_DSCollector.OnReceiveData(dsStructure, dsValue);
+                            // No separator leaves the rest in the buffer. The cut skips the separator
+                            // that was found, and an empty item (extra blank lines) is dropped.
+                            while (pos >= 0)
+                            {
+                                strDataItem = strReceived.Substring(0, pos);
+                                strReceived = strReceived.Substring(pos + (strReceived[pos] == '\r' ? 4 : 2));
+
+                                pos = strReceived.IndexOf("\r\n\r\n");
+                                if (pos < 0)
+                                    pos = strReceived.IndexOf("\n\n");
+
+                                if (strDataItem.Trim() == "")
+                                    continue;
+
+                                // An empty layout at start is fetched again before each record until
+                                // it has attributes. Without this, no values would map to any slot.
+                                if (dsStructure.m_arrAttributes.Count == 0)
+                                {
+                                    GetStructure(ref dsStructure);
+                                    this.m_DSCollector.SetInputStructure(dsStructure);
+                                }
+
+                                StreamValue dsValue = GetItemValueFromString(dsStructure, strDataItem);
+                                dsValue.m_strURL = m_strURL;
+                                m_DSCollector.OnReceiveData(dsStructure, dsValue);
+                            }
                         }
-                    }
-                    // Pause holds the reader here, polling once a second. Stop ends both this wait
-                    // and the outer loop.
-                    while (m_state == DSC_State.Paused)
-                    {
-                        System.Threading.Thread.Sleep(1000);
-                    }
-                } while (count > 0 && m_state != DSC_State.Stopped); // any more data to read?  
-                response.Close();
+                        // Pause holds the reader here, polling once a second. Stop, or a later Start,
+                        // ends both this wait and the outer loop.
+                        while (m_state == DSC_State.Paused)
+                        {
+                            System.Threading.Thread.Sleep(1000);
+                        }
+                    } while (count > 0 && m_state != DSC_State.Stopped && nRun == m_nRun); // any more data to read?  
+                }
+                finally
+                {
+                    response.Close();
+                    // A run that ended by itself leaves the connector stopped, so Start runs again.
+                    if (nRun == m_nRun)
+                        m_state = DSC_State.Stopped;
+                }
                 Console.WriteLine("Connection to datasource closed");
             }
         }
@@ -233,25 +248,29 @@ namespace DataSource
             // Create the web request  
             HttpWebRequest request = WebRequest.Create(m_strURL + "/struct") as HttpWebRequest;
             HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-
-            // Get response stream  
-            Stream s = response.GetResponseStream();
-
             string strReceived = "";
-
-            int count = 0;
-            do
+            try
             {
-                byte[] buf1 = new byte[8192];
+                // Get response stream  
+                Stream s = response.GetResponseStream();
 
-                count = s.Read(buf1, 0, buf1.Length);
-
-                if (count != 0)
+                int count = 0;
+                do
                 {
-                    strReceived += System.Text.Encoding.ASCII.GetString(buf1, 0, count);
-                }
-            } while (count > 0); // any more data to read?  
-            response.Close();
+                    byte[] buf1 = new byte[8192];
+
+                    count = s.Read(buf1, 0, buf1.Length);
+
+                    if (count != 0)
+                    {
+                        strReceived += System.Text.Encoding.ASCII.GetString(buf1, 0, count);
+                    }
+                } while (count > 0); // any more data to read?  
+            }
+            finally
+            {
+                response.Close();
+            }
 
             dsStructure = GetStructureFromString(strReceived);
 
@@ -329,15 +348,15 @@ namespace DataSource
                     else if (att.m_atType == AttributeType.AT_double)
                     {
                         double dblValue = 0;
-                        // Parsing uses the current culture, so decimal separators follow the
-                        // process settings.
-                        double.TryParse(strValue, out dblValue);
+                        // Parsing uses the invariant culture, as the values are written, so the
+                        // decimal separator is always '.'.
+                        double.TryParse(strValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dblValue);
                         dsValue.m_arrAttributeValues[nAttributePos] = dblValue;
                     }
                     else if (DSUtils.IsBLOB(att.m_atType))
                     {
                         // BLOB and string values arrive base64-encoded. Bad input makes
-                        // FromBase64String throw, and that ends the Start loop.
+                        // FromBase64String throw, and that ends the Start loop with a report.
                         byte[] bData = Convert.FromBase64String(strValue);
                         dsValue.m_arrAttributeValues[nAttributePos] = bData;                        
                     }
@@ -504,7 +523,14 @@ namespace DataSource
         private void backgroundWorker_CollectData(object sender, DoWorkEventArgs args)
         {
             StreamConnector dsConnector = (StreamConnector)args.Argument;
-            dsConnector.Start();
+            try
+            {
+                dsConnector.Start();
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Connection to datasource " + dsConnector.GetURL() + " failed: " + e.Message);
+            }
         }
 
         /// <summary>
@@ -1032,7 +1058,7 @@ namespace DataSource
                 string strItemValue = "";
 
                 // In encoded form, BLOBs and strings go out as base64 to match what
-                // GetItemValueFromString expects. Other types use ToString.
+                // GetItemValueFromString expects. Other types use the invariant culture.
                 if (bEncoded)
                 {
                     if (DSUtils.IsBLOB(att.m_atType))
@@ -1047,7 +1073,7 @@ namespace DataSource
                     }
                     else
                     {
-                        strItemValue = arrValues[nAttributePos].ToString();
+                        strItemValue = Convert.ToString(arrValues[nAttributePos], System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
                 else
@@ -1081,11 +1107,12 @@ namespace DataSource
         {
             String strValues = "";
 
-            // GetCount is called again on every pass, so the buffer can grow while this runs.
+            // The count is read once, so items that arrive while this runs shift nothing.
             // Items come out newest first: with 5 items and n=3, positions 4, 3 and 2.
-            for (int i = 1; i <= System.Math.Min(nLastItemsCount, GetCount()); i++)
+            long nCount = GetCount();
+            for (int i = 1; i <= System.Math.Min(nLastItemsCount, nCount); i++)
             {
-                strValues += GetValueAsString(dsFilter, GetCount() - i, bEncode);
+                strValues += GetValueAsString(dsFilter, nCount - i, bEncode);
             }
 
             return strValues;

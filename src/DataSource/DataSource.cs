@@ -579,8 +579,8 @@ namespace DataSource
 		{
 			int nAttIndex = -1;
 			DSAttribute attribute = m_streamStructure.FindAttribute(strAttribute, out nAttIndex);
-			// When the name is not found the returned index decides which entry is read.
-			return (bool)m_arrAttributePresence[nAttIndex];
+			// A name that is not an attribute of the structure is not selected.
+			return nAttIndex >= 0 && (bool)m_arrAttributePresence[nAttIndex];
 		}
 
 		public DSRule AddRule(string strRule)
@@ -672,7 +672,7 @@ namespace DataSource
 			{
 				double dSrcValue = (double)objValue;
 				double dRuleValue = 0;
-				bool bRes = Double.TryParse(rule.m_strValue, out dRuleValue);
+				bool bRes = Double.TryParse(rule.m_strValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dRuleValue);
 				if(!bRes)
 				{
 					return false;

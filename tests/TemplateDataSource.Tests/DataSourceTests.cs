@@ -1,4 +1,6 @@
 using System.Collections;
+using System.Globalization;
+using System.Threading;
 using DataSource;
 using Xunit;
 
@@ -22,6 +24,37 @@ namespace TemplateDataSource.Tests
             DSOutputStream stream = new DataSource_Time("Time").GetOutputStream("Time");
             DSFilter filter = stream.BuildFilter(null, new string[] { "Hour", "Seconds" });
             Assert.Equal("Hour:8\r\nSeconds:10\r\n", stream.GetValueAsString(filter, new ArrayList { 7, 8, 9, 10 }, true));
+            Assert.False(filter.AttributeSelected("Day"));
+        }
+
+        // Reads a record as a stream connector does.
+        private class Parser : StreamConnector
+        {
+            public Parser() : base("", null) { }
+
+            public StreamValue Parse(StreamStructure dsStructure, string strItem)
+            {
+                return GetItemValueFromString(dsStructure, strItem);
+            }
+        }
+
+        [Fact]
+        public void DoublesAreWrittenAndReadWithAPointInAnyCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                DSOutputStream measure = new DSOutputStream("Measure", new DataSource_Time("Time"));
+                measure.AddAttribute("Level", "", AttributeType.AT_double);
+                Assert.Equal("Level:1.5\r\n", measure.GetValueAsString(null, new ArrayList { 1.5 }, true));
+                Assert.Equal(1.5, new Parser().Parse(measure.m_streamStructure, "Level:1.5\r\n").m_arrAttributeValues[0]);
+                Assert.False(measure.BuildFilter(new string[] { "Level<1.4" }, null).CheckValues(new ArrayList { 1.5 }));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

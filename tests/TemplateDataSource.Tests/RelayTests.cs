@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using DataSource;
 using Relay;
@@ -35,6 +37,30 @@ namespace TemplateDataSource.Tests
         }
     }
 
+    // A source that sends its text once on the stream S, as it is, and ends.
+    public class RawDataSource : DataSource.DataSource
+    {
+        private string m_strRecords;
+
+        public RawDataSource(string strRecords)
+            : base("Raw")
+        {
+            m_strRecords = strRecords;
+            DSOutputStream stream = AddOutputStream("S");
+            stream.AddAttribute("ID", "", AttributeType.AT_int);
+            stream.AddAttribute("Name", "", AttributeType.AT_string);
+        }
+
+        public override void GetValues(DSOutputStream stream, DSFilter dsFilter, long nItemPosition, ArrayList arrValues)
+        {
+        }
+
+        public override void StartPush_GetValue(DSOutputStream stream, DSFilter dsFilter, NetworkResponse nr)
+        {
+            SendValueToConsumer(stream, nr, m_strRecords);
+        }
+    }
+
     public class RelayTests
     {
         private static string StartRelay(RelayDataSource relay)
@@ -46,16 +72,31 @@ namespace TemplateDataSource.Tests
         // Hands the relay records as its input stream's collector does.
         private static void Feed(RelayDataSource relay, int nFrom, int nTo)
         {
+            for (int i = nFrom; i <= nTo; i++)
+            {
+                Feed(relay, i, "n " + i);
+            }
+        }
+
+        private static void Feed(RelayDataSource relay, int nID, string strName)
+        {
             StreamStructure structure = new StreamStructure("Src");
             structure.AddAttribute("ID", "", AttributeType.AT_int);
             structure.AddAttribute("Name", "", AttributeType.AT_string);
-            for (int i = nFrom; i <= nTo; i++)
-            {
-                StreamValue value = new StreamValue();
-                value.m_arrAttributeValues.Add((long)i);
-                value.m_arrAttributeValues.Add("n " + i);
-                relay.OnReceiveData(relay.GetInputStream("In"), structure, value);
-            }
+            StreamValue value = new StreamValue();
+            value.m_arrAttributeValues.Add((long)nID);
+            value.m_arrAttributeValues.Add(strName);
+            relay.OnReceiveData(relay.GetInputStream("In"), structure, value);
+        }
+
+        // Starts a relay that collects the text that a raw source sends, and returns the relay's URL.
+        private static string CollectRaw(string strRecords)
+        {
+            string strURL = StartRelay(new RelayDataSource("Relay"));
+            string strSource = "http://127.0.0.1:" + Http.StartDaemon(new RawDataSource(strRecords)).GetListeningPort() + "/Raw/output/S";
+            Http.Get(strURL + "/input/In/connection/add?URL=" + strSource);
+            Http.Get(strURL + "/command/Start");
+            return strURL;
         }
 
         private static string Item(int nID, string strName)
@@ -113,6 +154,57 @@ namespace TemplateDataSource.Tests
         }
 
         [Fact]
+        public void PausedCollectorStartsAgainWithOneReader()
+        {
+            string strURL = StartRelay(new RelayDataSource("Relay"));
+            Http.Get(strURL + "/input/In/connection/add?URL=" + Http.Base + "/Time/output/Time");
+            Http.Get(strURL + "/command/Start");
+            Http.WaitFor(() => Http.Get(strURL + "/output/Out/count") != "0");
+            Http.Get(strURL + "/command/Pause");
+            Http.Get(strURL + "/command/Start");
+            Thread.Sleep(1500);
+            long nBefore = long.Parse(Http.Get(strURL + "/output/Out/count"));
+            Thread.Sleep(3000);
+            // Time sends one record a second, so two readers would bring about six.
+            Assert.InRange(long.Parse(Http.Get(strURL + "/output/Out/count")) - nBefore, 1, 4);
+            Http.Get(strURL + "/input/In/connection/removeAll");
+        }
+
+        [Fact]
+        public void RecordsAreCutAtEitherBlankLineAndLeadingBlankLinesSkipped()
+        {
+            string strURL = CollectRaw("\r\n\r\nID:1\n\nID:2\n\n");
+            Http.WaitFor(() => Http.Get(strURL + "/output/Out/count") == "2");
+            Assert.Equal("2", Http.Get(strURL + "/output/Out/count"));
+            Assert.StartsWith("ID:2\r\n", Http.Get(strURL + "/output/Out/item/1"));
+        }
+
+        [Fact]
+        public void FailingCollectorIsReported()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                string strURL = CollectRaw("ID:1\r\nName:%%%\r\n\r\n");
+                Http.WaitFor(() => output.ToString().Contains("/Raw/output/S failed: "));
+                Assert.Contains("/Raw/output/S failed: ", output.ToString());
+                // A failed run lets its connection go and can be started again.
+                for (int i = 2; i <= 3; i++)
+                {
+                    Http.Get(strURL + "/command/Start");
+                    Http.WaitFor(() => Http.CountOf(output.ToString(), "/Raw/output/S failed: ") == i);
+                    Assert.Equal(i, Http.CountOf(output.ToString(), "/Raw/output/S failed: "));
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
         public void EmptyLayoutIsFetchedAgainAndStringsAreDecoded()
         {
             string strURL = StartRelay(new RelayDataSource("Relay"));
@@ -161,6 +253,38 @@ namespace TemplateDataSource.Tests
                 Feed(relay, 7, 7);
                 string strReceived = Http.ReadRecords(client, 1);
                 Assert.EndsWith("\r\n\r\n" + Item(7, Base64("n 7")), strReceived);
+            }
+        }
+
+        [Fact]
+        public void ValuePushedWhileAnotherIsWrittenIsSentNext()
+        {
+            RelayDataSource relay = new RelayDataSource("Relay");
+            string strURL = StartRelay(relay);
+            using (TcpClient client = new TcpClient())
+            {
+                // A small window keeps the server in the write of a large record until it is read.
+                client.ReceiveBufferSize = 4096;
+                client.ReceiveTimeout = 10000;
+                client.Connect("127.0.0.1", new Uri(strURL).Port);
+                byte[] bRequest = Encoding.ASCII.GetBytes("GET /Relay/output/Out/stream HTTP/1.1\r\n\r\n");
+                client.GetStream().Write(bRequest, 0, bRequest.Length);
+                Http.WaitFor(() => Http.Get(strURL + "/output/Out/connection") != "\r\n");
+                Feed(relay, 1, new string('x', 6000000));
+                string strTail = "";
+                byte[] buffer = new byte[65536];
+                for (int n; !strTail.Contains("Name:") && (n = client.GetStream().Read(buffer, 0, buffer.Length)) > 0; )
+                {
+                    strTail += Encoding.ASCII.GetString(buffer, 0, n);
+                }
+                Feed(relay, 2, "n 2");
+                string strLast = Item(2, Base64("n 2"));
+                for (int n; !strTail.EndsWith(strLast) && (n = client.GetStream().Read(buffer, 0, buffer.Length)) > 0; )
+                {
+                    strTail += Encoding.ASCII.GetString(buffer, 0, n);
+                    strTail = strTail.Substring(Math.Max(0, strTail.Length - 200));
+                }
+                Assert.EndsWith(strLast, strTail);
             }
         }
     }
