@@ -29,15 +29,15 @@ namespace TemplateDataSource
 
         public override void GetValues(DSOutputStream stream, DSFilter dsFilter, long nItemPosition, ArrayList arrValues)
         {
+            // Now is read once, so the hour, minute and second come from the same moment.
+            DateTime now = DateTime.Now;
             // Seconds since start are truncated toward zero: 90.7 seconds gives 90.
-            TimeSpan ts = DateTime.Now - m_startTime;
+            TimeSpan ts = now - m_startTime;
             long nCurrentTimestamp = (long)ts.TotalSeconds;
             arrValues[0] = (int)nCurrentTimestamp;
-            // Now is read separately for each field, so near a boundary the hour, minute and
-            // second can come from different moments.
-            arrValues[1] = DateTime.Now.Hour;
-            arrValues[2] = DateTime.Now.Minute;
-            arrValues[3] = DateTime.Now.Second;
+            arrValues[1] = now.Hour;
+            arrValues[2] = now.Minute;
+            arrValues[3] = now.Second;
         }
 
         /// <summary>

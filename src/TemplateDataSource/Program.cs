@@ -13,12 +13,14 @@ namespace TemplateDataSource
             httpServer.Start();
             bool bExitLoop = false;
             string strCommand = "";
-            // Only "exit" ends the loop; any other non-empty input is reported as unknown, and
-            // blank input is ignored.
+            // Only "exit" or the end of the input ends the loop; any other non-empty input is
+            // reported as unknown, and blank input is ignored.
             do
             {
                 Console.Write(">");
                 strCommand = Console.ReadLine();
+                if (strCommand == null)
+                    break;
                 char[] charSeparators = new char[] { ',', ' ', '\t' };
                 string[] commandParam = strCommand.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
                 if (commandParam.Length > 0)

@@ -288,10 +288,12 @@ namespace TemplateDataSource
 						string	strPath		= strFolder + strC2;
 						if( IsPathInFolder( strFolder, strPath ) && File.Exists( strPath ) )
 						{
-							Microsoft.Win32.RegistryKey	key	= Registry.ClassesRoot.OpenSubKey( Path.GetExtension( strPath ), true );
+							Microsoft.Win32.RegistryKey	key	= Registry.ClassesRoot.OpenSubKey( Path.GetExtension( strPath ) );
 							string	strType	= key != null ? (string)key.GetValue("Content Type") : "";
+							if( key != null )
+								key.Close();
 
-							rp.fs	= File.Open( strPath, FileMode.Open);
+							rp.fs	= File.Open( strPath, FileMode.Open, FileAccess.Read, FileShare.Read );
 							if( strType != "" )
 								rp.Headers["Content-type"]	= strType;
 							return;
@@ -322,10 +324,12 @@ namespace TemplateDataSource
 						string	strPath		= strFolder + strC3;
 						if( IsPathInFolder( strFolder, strPath ) && File.Exists( strPath ) )
 						{
-							Microsoft.Win32.RegistryKey	key	= Registry.ClassesRoot.OpenSubKey( Path.GetExtension( strPath ), true );
+							Microsoft.Win32.RegistryKey	key	= Registry.ClassesRoot.OpenSubKey( Path.GetExtension( strPath ) );
 							string	strType	= key != null ? (string)key.GetValue("Content Type") : "";
+							if( key != null )
+								key.Close();
 
-							rp.fs	= File.Open( strPath, FileMode.Open);
+							rp.fs	= File.Open( strPath, FileMode.Open, FileAccess.Read, FileShare.Read );
 							if( strType != "" )
 								rp.Headers["Content-type"]	= strType;
 

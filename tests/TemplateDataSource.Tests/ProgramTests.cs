@@ -11,8 +11,8 @@ namespace TemplateDataSource.Tests
     {
         private static readonly string Time = Http.Base + "/Time";
 
-        [Fact]
-        public void ConsoleAnswersUnknownCommandsAndEndsOnExit()
+        // Runs the program with the input, which ends after it, and returns what it printed.
+        private static string RunProgram(string strInput)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + typeof(DataSource_Time).Assembly.Location + "\"");
             info.UseShellExecute = false;
@@ -20,11 +20,21 @@ namespace TemplateDataSource.Tests
             info.RedirectStandardOutput = true;
             using (Process process = Process.Start(info))
             {
-                process.StandardInput.Write("hello\n\nexit\n");
+                process.StandardInput.Write(strInput);
+                process.StandardInput.Close();
                 string strOutput = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(10000));
-                Assert.Equal(">Unknown command.\n>>datasource stopped.\n", strOutput.Replace("\r", ""));
+                Assert.Equal(0, process.ExitCode);
+                return strOutput.Replace("\r", "");
             }
+        }
+
+        [Fact]
+        public void ConsoleAnswersUnknownCommandsAndEndsOnExit()
+        {
+            Assert.Equal(">Unknown command.\n>>datasource stopped.\n", RunProgram("hello\n\nexit\n"));
+            // The end of the input ends the console as exit does.
+            Assert.Equal(">Unknown command.\n>datasource stopped.\n", RunProgram("hello\n"));
         }
 
         [Fact]
@@ -121,11 +131,14 @@ namespace TemplateDataSource.Tests
             new Random(1).NextBytes(bData);
             File.WriteAllBytes(Path.Combine("files", "p10.bin"), bData);
             File.WriteAllText("p10root.txt", "stored");
+            // Files that another reader holds open are served too.
+            using (File.Open(Path.Combine("files", "p10.bin"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (File.Open("p10root.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
             using (System.Net.WebClient client = new System.Net.WebClient())
             {
                 Assert.Equal(bData, client.DownloadData(Http.Base + "/file/p10.bin"));
+                Assert.Equal("stored", Http.Get(Time + "/files/p10root.txt"));
             }
-            Assert.Equal("stored", Http.Get(Time + "/files/p10root.txt"));
             Assert.Equal("Unknown request!", Http.Get(Http.Base + "/file/missing.txt"));
             Assert.EndsWith("\r\n\r\nUnknown request!", Http.Raw(Http.Base, "GET /file/..\\p10root.txt HTTP/1.0\r\n\r\n"));
         }
