@@ -91,9 +91,15 @@ namespace TemplateDataSource.Tests
             }
         }
 
-        public static TcpClient Connect(string strURL, string strRequest)
+        // A receive buffer size above 0 is set before the client connects.
+        public static TcpClient Connect(string strURL, string strRequest, int nReceiveBufferSize = 0)
         {
-            TcpClient client = new TcpClient("127.0.0.1", new Uri(strURL).Port);
+            TcpClient client = new TcpClient();
+            if (nReceiveBufferSize > 0)
+            {
+                client.ReceiveBufferSize = nReceiveBufferSize;
+            }
+            client.Connect("127.0.0.1", new Uri(strURL).Port);
             client.ReceiveTimeout = 10000;
             byte[] bRequest = Encoding.ASCII.GetBytes(strRequest);
             client.GetStream().Write(bRequest, 0, bRequest.Length);

@@ -261,14 +261,9 @@ namespace TemplateDataSource.Tests
         {
             RelayDataSource relay = new RelayDataSource("Relay");
             string strURL = StartRelay(relay);
-            using (TcpClient client = new TcpClient())
+            // A small window keeps the server in the write of a large record until it is read.
+            using (TcpClient client = Http.Connect(strURL, "GET /Relay/output/Out/stream HTTP/1.1\r\n\r\n", 4096))
             {
-                // A small window keeps the server in the write of a large record until it is read.
-                client.ReceiveBufferSize = 4096;
-                client.ReceiveTimeout = 10000;
-                client.Connect("127.0.0.1", new Uri(strURL).Port);
-                byte[] bRequest = Encoding.ASCII.GetBytes("GET /Relay/output/Out/stream HTTP/1.1\r\n\r\n");
-                client.GetStream().Write(bRequest, 0, bRequest.Length);
                 Http.WaitFor(() => Http.Get(strURL + "/output/Out/connection") != "\r\n");
                 Feed(relay, 1, new string('x', 6000000));
                 string strTail = "";
