@@ -154,7 +154,7 @@ namespace TemplateDataSource
 										ref NetworkResponse networkResponse)
 		{
 
-			rp.status = 200;
+			rp.status = (int)RespState.OK;
 			string strResponse	= "Unknown request!";
 
 			string strURL		= rq.URL;
@@ -471,7 +471,7 @@ namespace TemplateDataSource
 							{
                                 // encode the return value (the strings resulted by removing <,>,&)        
                                 bool	encodeReturn	= true;
-                                strResponse	+=	ds.GetValueAsString( dsOut, (DSFilter)null, encodeReturn );
+                                strResponse	+=	ds.GetValueAsString( dsOut, null, encodeReturn );
 							}
 
 							// items
@@ -599,7 +599,7 @@ namespace TemplateDataSource
 
                                 // encode the return value (the strings resulted by removing <,>,&)        
                                 bool	encodeReturn	= true;
-                                strResponse	+=	ds.GetValueAsString( dsOut, (DSFilter)null, nIndex, encodeReturn );
+                                strResponse	+=	ds.GetValueAsString( dsOut, null, nIndex, encodeReturn );
 
 							}
 
@@ -635,7 +635,7 @@ namespace TemplateDataSource
 								  ref HTTPDaemon.HTTPResponseStruct rp, 
 								  ref NetworkResponse networkResponse)
 		{
-			rp.status = 200;
+			rp.status = (int)RespState.OK;
 
 			string strURL		= rq.URL;
 			char[] delimiterChars = { '/' };
