@@ -629,12 +629,9 @@ namespace DataSource
 
             strStructure += DataSource.m_strPrefixSeparator + this.GetName() + DataSource.m_strEndLine;
 
-            int nAttributePos = 0;
             foreach (DSAttribute att in m_streamStructure.m_arrAttributes)
             {
                 strStructure += "\t" + DataSource.m_strPrefixSeparator + att.m_strName + ":" + DSUtils.AttributeType2String(att.m_atType) + DataSource.m_strEndLine;
-
-                nAttributePos++;
             }
 
             return strStructure;

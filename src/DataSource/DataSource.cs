@@ -578,7 +578,7 @@ namespace DataSource
 		public bool AttributeSelected(string strAttribute)
 		{
 			int nAttIndex = -1;
-			DSAttribute attribute = m_streamStructure.FindAttribute(strAttribute, out nAttIndex);
+			m_streamStructure.FindAttribute(strAttribute, out nAttIndex);
 			// A name that is not an attribute of the structure is not selected.
 			return nAttIndex >= 0 && (bool)m_arrAttributePresence[nAttIndex];
 		}
