@@ -129,18 +129,18 @@ namespace TemplateDataSource.Tests
             Directory.CreateDirectory("files");
             byte[] bData = new byte[300000];
             new Random(1).NextBytes(bData);
-            File.WriteAllBytes(Path.Combine("files", "p10.bin"), bData);
-            File.WriteAllText("p10root.txt", "stored");
+            File.WriteAllBytes(Path.Combine("files", "sample.bin"), bData);
+            File.WriteAllText("stored.txt", "stored");
             // Files that another reader holds open are served too.
-            using (File.Open(Path.Combine("files", "p10.bin"), FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (File.Open("p10root.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (File.Open(Path.Combine("files", "sample.bin"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (File.Open("stored.txt", FileMode.Open, FileAccess.Read, FileShare.Read))
             using (System.Net.WebClient client = new System.Net.WebClient())
             {
-                Assert.Equal(bData, client.DownloadData(Http.Base + "/file/p10.bin"));
-                Assert.Equal("stored", Http.Get(Time + "/files/p10root.txt"));
+                Assert.Equal(bData, client.DownloadData(Http.Base + "/file/sample.bin"));
+                Assert.Equal("stored", Http.Get(Time + "/files/stored.txt"));
             }
             Assert.Equal("Unknown request!", Http.Get(Http.Base + "/file/missing.txt"));
-            Assert.EndsWith("\r\n\r\nUnknown request!", Http.Raw(Http.Base, "GET /file/..\\p10root.txt HTTP/1.0\r\n\r\n"));
+            Assert.EndsWith("\r\n\r\nUnknown request!", Http.Raw(Http.Base, "GET /file/..\\stored.txt HTTP/1.0\r\n\r\n"));
         }
 
         [Fact]
