@@ -11,20 +11,22 @@ namespace TemplateDataSource.Tests
     {
         private static readonly string Time = Http.Base + "/Time";
 
-        // Runs the program with the input, which ends after it, and returns what it printed.
+        // Runs the program with the input, which ends after it, and returns what it printed. It runs in
+        // a network namespace of its own, so that its port 80 is free whatever else runs on the machine.
         private static string RunProgram(string strInput)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + typeof(DataSource_Time).Assembly.Location + "\"");
+            ProcessStartInfo info = new ProcessStartInfo("unshare", "-n mono \"" + typeof(DataSource_Time).Assembly.Location + "\"");
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
             using (Process process = Process.Start(info))
             {
                 process.StandardInput.Write(strInput);
                 process.StandardInput.Close();
                 string strOutput = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(10000));
-                Assert.Equal(0, process.ExitCode);
+                Assert.True(process.ExitCode == 0, process.StandardError.ReadToEnd());
                 return strOutput.Replace("\r", "");
             }
         }
